@@ -125,6 +125,60 @@ public partial class HoloAmmoBehaviour : MonoBehaviour
         catch { return fallback; }
     }
 
+    /// <summary>
+    /// Runs once per frame: clears the gate latch, watches the config, drives the throw-arc watchdog
+    /// and the shadow and weakspot ticks, then hides everything or places, scales and fills the
+    /// readout for the local player's firearm.
+    /// </summary>
+    private void Update()
+    {
+        _gateFrameDone = false;
+        CheckConfigReload();
+        ThrowArcPatch.Watchdog();
+        ShadowOutline.Tick();
+        WeakspotProbe.Tick();
+        if (!Plugin.Enabled.Value) { Hide(); return; }
+        if (Plugin.HideInMenus.Value)
+        {
+            string gate = GateCached() ?? "";
+            if (gate != _lastGate) { _lastGate = gate; if (gate.Length > 0) Plugin.L.LogInfo("[BIOCOM] hidden: " + gate); }
+            if (gate.Length > 0) { Hide(); return; }
+        }
+        var agent = PlayerManager.GetLocalPlayerAgent();
+        var item = agent != null && agent.Inventory != null ? agent.Inventory.WieldedItem : null;
+        if (item == null) { Hide(); return; }
+        if (!_hasCachedItem || item.Pointer != _cachedItemPtr)
+        {
+            _cachedItemPtr = item.Pointer; _hasCachedItem = true; _reservePoll = 0f;
+            _cachedBullet = item.TryCast<BulletWeapon>();
+        }
+        if (_cachedBullet == null) { Hide(); return; }
+        int clip = _cachedBullet.m_clip, clipMax = _cachedBullet.ClipSize;
+        // The backpack is read four times a second; the readout shows the last value in between.
+        _reservePoll -= Time.deltaTime;
+        if (_reservePoll <= 0f) { _reservePoll = 0.25f; _cachedReserve = Reserve(item); }
+        bool low = clipMax > 0 && clip * 100f <= clipMax * Plugin.LowPercent.Value;
+        if (!EnsureUi() || _clip == null)
+        {
+            if (!_warned) { _warned = true; Plugin.L.LogWarning("[BIOCOM] UI could not be built."); }
+            return;
+        }
+        Camera cam;
+        if (!Position(item, out cam)) { Hide(); return; }
+        ApplyScale(cam, item);
+        // Exponential smoothing toward the targets; the first visible frame snaps to them.
+        float k = _wasVisible ? 1f - Mathf.Exp(-Plugin.SmoothSpeed.Value * Time.deltaTime) : 1f;
+        _smoothScale = Mathf.Lerp(_smoothScale, _targetScale, k);
+        _smoothPos = Vector2.Lerp(_smoothPos, _targetPos, k);
+        _root.anchoredPosition = _smoothPos;
+        _root.localScale = new Vector3(_smoothScale, _smoothScale, 1f);
+        if (!_root.gameObject.activeSelf) _root.gameObject.SetActive(true);
+        _wasVisible = true;
+        UpdateVisuals(clip, clipMax, _cachedReserve, low, _cachedBullet.IsReloading);
+        UpdateBioTool(agent);
+        ProbeTick(cam, item, clip, clipMax, _cachedReserve);
+    }
+
     // Precedence: EMP -> HUD visibility -> window focus.
     // The EMP check is a reflection call, so it is polled every 0.2 s.
     private string Gate()
@@ -619,6 +673,22 @@ public partial class HoloAmmoBehaviour : MonoBehaviour
 
     private bool _bioTextColorSet;
     private Color _bioTextColor;
+
+    /// <summary>
+    /// The scanner in the agent's tool slot, looked up again only when that slot's item changes.
+    /// </summary>
+    private Gear.EnemyScanner GetToolScanner(PlayerAgent agent)
+    {
+        PlayerBackpack bp; BackpackItem bi;
+        if (agent == null || !PlayerBackpackManager.TryGetBackpack(agent.Owner, out bp)
+            || !bp.TryGetBackpackItem(InventorySlot.GearClass, out bi) || bi.Instance == null) { _bioHasCache = false; return null; }
+        if (!_bioHasCache || bi.Instance.Pointer != _bioPtr)
+        {
+            _bioPtr = bi.Instance.Pointer; _bioHasCache = true;
+            _bioScanner = bi.Instance.TryCast<Gear.EnemyScanner>();
+        }
+        return _bioScanner;
+    }
 
     /// <summary>
     /// Progress is 1 when not recharging. While recharging it is the elapsed share of the
