@@ -12,7 +12,7 @@ namespace HoloAmmo.Tests
         [Fact]
         public void Load_binds_saved_settings_and_applies_the_seven_patches()
         {
-            var plugin = Game.Plugin;
+            Assert.NotNull(Game.Plugin);
             Assert.Equal(12, Plugin.BarCount.Value);
             MethodBase[] targets =
             {
