@@ -42,7 +42,7 @@ namespace HoloAmmo.Tests
             Gui = new GameObject("PlayerGuiLayer").AddComponent<PlayerGuiLayer>();
             var me = new SNet_Player { IsLocal = true };
             Agent = new GameObject("LocalPlayer").AddComponent<LocalPlayerAgent>();
-            Agent.Owner = me;
+            Agent.Owner = me; Agent.gameObject.layer = 8;
             Agent.Inventory = new PlayerInventoryBase();
             PlayerManager.PlayerAgentsInLevel.Add(Agent);
             Gun = new GameObject("Gun").AddComponent<BulletWeapon>();
