@@ -140,8 +140,11 @@ void PrintArc(string what)
 {
     var dashes = Object.FindObjectsOfType<GameObject>(true).Where(g => g.name.StartsWith("Dash") && g.activeInHierarchy).Select(g => g.GetComponent<LineRenderer>()).ToList();
     var ring = Find<LineRenderer>("Ring");
+    // The ring is drawn around the impact point; its last point repeats the first.
+    var impact = Vector3.zero;
+    for (int i = 0; ring != null && i < ring.positionCount - 1; i++) impact += ring.transform.TransformPoint(ring.GetPosition(i)) / (ring.positionCount - 1);
     Console.WriteLine($"{what}: dashes={dashes.Count} colour={dashes.FirstOrDefault()?.startColor} ring points={ring?.positionCount ?? 0}" +
-                      (ring != null ? $" ring centre≈{ring.transform.TransformPoint(ring.GetPosition(0))}" : ""));
+                      (ring != null ? $" impact≈{impact} distance={Vector3.Distance(Find<Transform>("Grenade").position, impact):F2} m" : ""));
 }
 
 GameObject Prefab(string name, uint id, params string[] limbs)

@@ -143,5 +143,16 @@ namespace HoloAmmo.Tests
             Assert.Empty(Rings());
             Clear(boss, plain);
         }
+
+        [Fact]
+        public void Replicated_spawn_gets_its_shell_and_rings_too()
+        {
+            var go = Object.Instantiate(Prefab("Tank_Shadow", true, "EggSack_L"), null);
+            var agent = go.GetComponent<EnemyAgent>();
+            _allocator.OnEnemySpawned(new EnemyReplicator { ReplicatorSupplier = agent });
+            Assert.Single(Shells(agent));
+            Assert.Single(Rings());
+            Clear(agent);
+        }
     }
 }
