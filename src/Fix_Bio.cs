@@ -142,6 +142,11 @@ namespace HoloAmmo
         /// frame that anchored the arc.
         /// </summary>
         private static float _lastWork;
+        /// <summary>
+        /// Pointer of the local weapon that last drew the arc; only that weapon's hide paths hide
+        /// the shared arc, so other instances' updates leave it alone.
+        /// </summary>
+        private static IntPtr _arcWeaponPtr;
 
         // 本帧是否跑过计算（用于性能统计）
         private static bool _worked;
@@ -211,6 +216,7 @@ namespace HoloAmmo
                 try { inCharge = __instance.m_inThrowCharge; } catch { }
                 if (!inCharge)
                 {
+                    if (__instance.Pointer != _arcWeaponPtr) return;
                     ThrowArcRenderer.Hide();
                     _loggedOrigin = false;
                     _loggedEnemyHit = false;
@@ -232,7 +238,7 @@ namespace HoloAmmo
                         if (Plugin.ThrowArcDebug != null && Plugin.ThrowArcDebug.Value)
                             Plugin.L?.LogInfo("[BIOCOM] ThrowArc: 投掷物没有归属信息，已跳过");
                     }
-                    ThrowArcRenderer.Hide();
+                    if (__instance.Pointer == _arcWeaponPtr) ThrowArcRenderer.Hide();
                     return;
                 }
                 Player.LocalPlayerAgent local = null;
@@ -247,13 +253,14 @@ namespace HoloAmmo
                         if (Plugin.ThrowArcDebug != null && Plugin.ThrowArcDebug.Value)
                             Plugin.L?.LogInfo("[BIOCOM] ThrowArc: 非本地玩家的投掷物，已跳过（本地玩家类型判定若失效会导致你自己也看不到弧线）");
                     }
-                    ThrowArcRenderer.Hide();
+                    if (__instance.Pointer == _arcWeaponPtr) ThrowArcRenderer.Hide();
                     return;
                 }
                 // If IsLocallyOwned throws, the check is skipped and drawing goes on.
-                try { if (!local.IsLocallyOwned) { ThrowArcRenderer.Hide(); return; } } catch { }
+                try { if (!local.IsLocallyOwned) { if (__instance.Pointer == _arcWeaponPtr) ThrowArcRenderer.Hide(); return; } } catch { }
 
                 _worked = true;
+                _arcWeaponPtr = __instance.Pointer;
 
                 float now = Time.time;
                 float chargeTime = 0.7f, timer = 0f, strength = 1f;

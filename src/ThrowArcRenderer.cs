@@ -3,7 +3,7 @@
  * landing ring, all kept under one anchor object that persists across scene loads. Init picks the
  * first shader it can find and builds one shared material. Draw then creates the object tree
  * lazily through EnsureRoot, spaces the dashes evenly by arc length using a cumulative-length
- * table and SampleAt, and converts the ring's world points into anchor space. Callers move the
+ * table and SampleAt, and converts the ring's world points into its own space. Callers move the
  * anchor with SetAnchor and pass arc points already in anchor-local space, so the drawing follows
  * the anchor. A style version counter limits width and color writes to dashes whose stored version
  * is stale, and Hide only deactivates the root.
@@ -148,7 +148,7 @@ namespace HoloAmmo
                 anchorGo.transform.SetParent(_root.transform, false);
                 _anchor = anchorGo.transform;
 
-                // ★圆环固定使用本地坐标:Draw 时把世界点经 WorldToLocal 转为锚点本地再 SetPosition★
+                // ★圆环固定使用本地坐标:Draw 时把世界点转为圆环本地再 SetPosition★
                 var ringGo = new GameObject("Ring");
                 ringGo.transform.SetParent(_anchor, false);
                 _ring = ringGo.AddComponent<LineRenderer>();
@@ -262,7 +262,7 @@ namespace HoloAmmo
         /// arcLocal: 抛物线预测点（锚点本地空间）
         /// hit: 是否命中（impactWorld/normalWorld 为世界空间）
         /// 沿抛物线总弧长均匀摆放 dashCount 根虚线。
-        /// v1.3.0 落点圆环跟随锚点共用同一坐标系。
+        /// v1.3.0 落点圆环挂在锚点下,跟随锚点。
         /// </summary>
         internal static void Draw(List<Vector3> arcLocal, bool hit, Vector3 impactWorld,
             Vector3 normalWorld, float distance, Color color, float width,
@@ -346,15 +346,18 @@ namespace HoloAmmo
                     // ringScale, floored at 0.2. Example: 20 m gives 0.7 m, and 2 m gives 0.07,
                     // which is raised to 0.10.
                     float r = Mathf.Clamp(distance * 0.035f, 0.10f, 1.2f) * Mathf.Max(0.2f, ringScale);
-                    // 圆环点先按世界坐标生成,写入时逐点转为锚点本地
+                    // 圆环点先按世界坐标生成,写入时逐点转为圆环本地
                     ThrowTrajectory.BuildRing(_ringPts, impactWorld, normalWorld, r, 0.62f, ringSegments);
                     step = "ring.count"; _ring.positionCount = _ringPts.Count;
+                    // Turns the ring's Z along the surface normal, so the TransformZ ribbon lies
+                    // flat on the surface.
+                    _ring.transform.rotation = Quaternion.LookRotation(normalWorld);
                     for (int i = 0; i < _ringPts.Count; i++)
                     {
                         step = $"ring.pos{i}";
-                        // Each ring point is converted into anchor space because the ring renderer
-                        // uses local coordinates under the anchor.
-                        _ring.SetPosition(i, WorldToLocal(_ringPts[i]));
+                        // Each ring point is converted into the ring's own space because the ring
+                        // renderer uses local coordinates.
+                        _ring.SetPosition(i, _ring.transform.InverseTransformPoint(_ringPts[i]));
                     }
                     step = "ring.style";
                     var ringColor = color;

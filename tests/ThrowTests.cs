@@ -37,6 +37,7 @@ namespace HoloAmmo.Tests
             Assert.Equal(21, Find<LineRenderer>("Ring").positionCount);
             Assert.Equal(0.02f, RingCentre().y, 2); // on the floor's top, lifted 0.02 along the normal
             Assert.InRange(RingCentre().z, 5f, 15f);
+            Assert.Equal(1f, Find<LineRenderer>("Ring").transform.forward.y, 3); // the ribbon lies flat on the floor
             Assert.Equal(new Color(1f, 1f, 1f, Plugin.ThrowArcOpacity.Value), Dashes()[0].startColor);
 
             var enemy = new GameObject("Striker").AddComponent<EnemyAgent>();
@@ -78,6 +79,10 @@ namespace HoloAmmo.Tests
             var other = new GameObject("Teammate").AddComponent<Player.PlayerAgent>();
             nade.Owner = other; Frames(1); Assert.False(ArcShown);
             nade.Owner = Agent; Frames(1); Assert.True(ArcShown);
+            var theirs = new GameObject("TheirGrenade").AddComponent<ThrowingWeapon>();
+            theirs.Owner = other; Frames(1); Assert.True(ArcShown); // their idle weapon leaves our arc alone
+            theirs.m_inThrowCharge = true; Frames(1); Assert.True(ArcShown);
+            Object.Destroy(theirs.gameObject);
 
             // The weapon stops updating while still charging: the watchdog hides the arc.
             nade.enabled = false; Frames(10); Assert.True(ArcShown); Frames(10); Assert.False(ArcShown);
