@@ -227,13 +227,12 @@ public partial class HoloAmmoBehaviour : MonoBehaviour
     private static float _empClock;
 
     /// <summary>
-    /// All resolution state is static, so every instance shares one bridge. _empClock grows by the
-    /// current frame's delta only on calls that reach here, and the 10 s retry spacing is measured
-    /// on that accumulated clock.
+    /// All resolution state is static, so every instance shares one bridge. _empClock is the game
+    /// time of the latest poll, and the 10 s retry spacing is measured on it.
     /// </summary>
     private static bool EmpActive()
     {
-        _empClock += Time.deltaTime;
+        _empClock = Time.time;
         // The first call always tries to resolve. Later attempts happen only while no instance was
         // found, fewer than 3 attempts have been made, and the retry time has passed.
         if (!_empResolved || (_empHudInstance == null && _empAttempts < 3 && _empClock >= _empRetryAt))
@@ -311,8 +310,9 @@ public partial class HoloAmmoBehaviour : MonoBehaviour
     }
 
     /// <summary>
-    /// Destroys both roots (the scan icon goes with _root, which parents it) and nulls every
-    /// reference, so EnsureUi's null check rebuilds everything. The canvas is kept, and clearing
+    /// Destroys both roots (the scan icon goes with _root, which parents it) and the sprites and
+    /// textures built for them, and nulls every reference, so EnsureUi's null check rebuilds
+    /// everything. The canvas is kept, and clearing
     /// _scanSpritesTried makes the next BuildScanIcon load the icon sprites again.
     /// </summary>
     private void RebuildUi()
@@ -321,6 +321,8 @@ public partial class HoloAmmoBehaviour : MonoBehaviour
         {
             if (_root != null) Object.Destroy(_root.gameObject);
             if (_bioRoot != null) Object.Destroy(_bioRoot.gameObject);
+            foreach (var sp in new[] { _barSprite, _scanSolidSprite, _scanOutlineSprite })
+                if (sp != null) { Object.Destroy(sp.texture); Object.Destroy(sp); }
         }
         catch { }
         _root = null; _bioRoot = null; _bioBg = null; _bioFill = null; _bioText = null;

@@ -531,8 +531,9 @@ namespace HoloAmmo
             }
 
             long t1 = ProfNow();
-            // Usually returns the cached shared material; it rebuilds only after a config change.
-            Material outline = GetMaterial();
+            // Takes the cached shared material when there is one; a config change is left to
+            // TickInner, which moves every shell, this one included, onto the rebuilt material.
+            Material outline = _mat != null ? _mat : GetMaterial();
             long t2 = ProfNow();
             ProfAdd(ref _matTicks, ref _matN, t1, t2);
             // The agent is not marked done, so a later Apply call for it can try again.

@@ -743,7 +743,7 @@ namespace HoloAmmo
 
         /// <summary>
         /// Test rings are not added to Marks, so Tick never moves them. Unity's delayed Destroy
-        /// removes the GameObject after 10 s.
+        /// removes the GameObject and its material after 10 s.
         /// </summary>
         private static void MakeTestRing(UnityEngine.Vector3 pos, UnityEngine.Quaternion rot, float radius,
             UnityEngine.Color color, string forceShader, string label)
@@ -769,6 +769,7 @@ namespace HoloAmmo
                 go.transform.rotation = rot;
                 go.transform.localScale = UnityEngine.Vector3.one * radius;
                 UnityEngine.Object.Destroy(go, 10f);
+                UnityEngine.Object.Destroy(mat, 10f);
                 Log(label + ": shader=" + (mat.shader != null ? mat.shader.name : "?")
                     + " ztestProp=" + (mat.HasProperty("_ZTest") ? "y" : "n") + "（10 秒后消失）");
             }
