@@ -146,7 +146,7 @@ namespace HoloAmmo
         /// Pointer of the local weapon that last drew the arc; only that weapon's hide paths hide
         /// the shared arc, so other instances' updates leave it alone.
         /// </summary>
-        private static IntPtr _arcWeaponPtr;
+        internal static IntPtr _arcWeaponPtr;
 
         // 本帧是否跑过计算（用于性能统计）
         private static bool _worked;
@@ -586,16 +586,17 @@ namespace HoloAmmo
 
 
     /// <summary>
-    /// Unwielding hides the arc at once instead of waiting up to 0.25 s for the watchdog.
+    /// Unwielding the weapon that drew the arc hides it at once instead of waiting up to 0.25 s
+    /// for the watchdog.
     /// </summary>
     [HarmonyPatch(typeof(ThrowingWeapon), "OnUnWield")]
     internal static class ThrowArcUnWieldPatch
     {
         [HarmonyPostfix]
         [HarmonyWrapSafe]
-        internal static void Postfix()
+        internal static void Postfix(ThrowingWeapon __instance)
         {
-            ThrowArcPatch.ForceHide();
+            if (__instance.Pointer == ThrowArcPatch._arcWeaponPtr) ThrowArcPatch.ForceHide();
         }
     }
 

@@ -82,6 +82,7 @@ namespace HoloAmmo.Tests
             var theirs = new GameObject("TheirGrenade").AddComponent<ThrowingWeapon>();
             theirs.Owner = other; Frames(1); Assert.True(ArcShown); // their idle weapon leaves our arc alone
             theirs.m_inThrowCharge = true; Frames(1); Assert.True(ArcShown);
+            theirs.OnUnWield(); Assert.True(ArcShown);
             Object.Destroy(theirs.gameObject);
 
             // The weapon stops updating while still charging: the watchdog hides the arc.
