@@ -135,7 +135,7 @@ namespace HoloAmmo
 
         private static bool EmpActive()
         {
-            _empClock += Time.deltaTime; // used for the retry backoff
+            _empClock = Time.time; // used for the retry backoff
             if (!_empResolved || (_empHudInstance == null && _empClock >= _empRetryAt))
             {
                 _empResolved = true;
@@ -203,6 +203,8 @@ namespace HoloAmmo
             {
                 if (_root != null) UnityEngine.Object.Destroy(_root.gameObject);
                 if (_bioRoot != null) UnityEngine.Object.Destroy(_bioRoot.gameObject);
+                foreach (var sp in new[] { _barSprite, _scanSolidSprite, _scanOutlineSprite })
+                    if (sp != null) { UnityEngine.Object.Destroy(sp.texture); UnityEngine.Object.Destroy(sp); }
             }
             catch { }
             _root = null; _bioRoot = null;
