@@ -21,10 +21,9 @@ using Il2CppSystem.Collections.Generic;
 
 namespace HoloAmmo {
     /// <summary>
-    /// The version string here is also written by hand into the log line at the end of Load, so the
-    /// two have to be changed together.
+    /// The version comes from BuildInfo, which the log line at the end of Load reads too.
     /// </summary>
-    [BepInPlugin(GUID, "Advanced BIOCOM", "1.3.1")]
+    [BepInPlugin(GUID, "Advanced BIOCOM", BuildInfo.Version)]
     public class Plugin : BasePlugin {
         /// <summary>
         /// The same identifier serves as the BepInEx plugin id and as the Harmony instance id in
@@ -554,9 +553,7 @@ namespace HoloAmmo {
                 L.LogInfo("[BIOCOM] shadow layer enabled.");
             }
 
-            // The version in this message is written by hand and must match the one in the
-            // BepInPlugin attribute.
-            L.LogInfo("[BIOCOM] v1.3.1 loaded.");
+            L.LogInfo("[BIOCOM] v" + BuildInfo.Version + " loaded.");
             // Comes last so that every ConfigEntry is already bound before the behaviour's code
             // can read it. BasePlugin.AddComponent attaches the MonoBehaviour to the plugin's host
             // object.

@@ -15,8 +15,8 @@ using UnityEngine;
 namespace HoloAmmo
 {
     /// <summary>
-    /// v1.2(2026-05-18)世界空间手雷抛物线预测（长串虚线线 + 落点圆环）。
-    /// v1.3.0 重构:所有线段挂在锚点下使用本地坐标,挂载点移动不受影响
+    /// 世界空间手雷抛物线预测（长串虚线线 + 落点圆环）。
+    /// 所有线段挂在锚点下使用本地坐标,挂载点移动不受影响
     /// </summary>
     internal static class ThrowArcRenderer
     {
@@ -47,7 +47,7 @@ namespace HoloAmmo
         private static bool _ready;
         private static bool _failed;
         /// <summary>
-        /// v1.3.0 样式缓存版本号。宽度或颜色变化时 _curStyleVersion++,
+        /// 样式缓存版本号。宽度或颜色变化时 _curStyleVersion++,
         /// 每根虚线只在自己记录的版本号与当前不一致时才重写宽度和颜色。
         /// </summary>
         private static int _curStyleVersion;
@@ -57,7 +57,7 @@ namespace HoloAmmo
 
         // 防止报错刷屏
         private static float _nextErrorLog;
-        private static bool _loggedDrawOk; // v1.3.0 首次成功绘制日志标记
+        private static bool _loggedDrawOk; // 首次成功绘制日志标记
 
         // ---------- 每帧数据缓冲（静态列表复用，零 GC）----------
         private static readonly List<LineRenderer> _dashPool = new List<LineRenderer>();
@@ -79,7 +79,7 @@ namespace HoloAmmo
         /// </summary>
         private static float _lastWidth = float.NaN;
 
-        /// <summary>v1.3.1-c 诊断日志：仅当 ThrowArcDebug=true 时输出</summary>
+        /// <summary>诊断日志：仅当 ThrowArcDebug=true 时输出</summary>
         private static void LogDbg(string msg)
         {
             if (Plugin.ThrowArcDebug != null && Plugin.ThrowArcDebug.Value)
@@ -112,12 +112,12 @@ namespace HoloAmmo
                 {
                     hideFlags = HideFlags.DontSave
                 };
-                // v1.3.1-c 透明混合、关闭剔除和深度写入
+                // 透明混合、关闭剔除和深度写入
                 _mat.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);  // 5
                 _mat.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha); // 10
                 _mat.SetInt("_Cull", (int)UnityEngine.Rendering.CullMode.Off);
                 _mat.SetInt("_ZWrite", 0);
-                // v1.3.1-c 排序：画在透明物体(3000)之后
+                // 排序：画在透明物体(3000)之后
                 _mat.renderQueue = 3100;
                 // _ready is set before SelfTest, so the Init call at the top of the Draw that
                 // SelfTest makes returns at once instead of re-entering shader setup.
@@ -159,11 +159,11 @@ namespace HoloAmmo
                 // dashes use View and face the camera.
                 _ring.alignment = LineAlignment.TransformZ;
 
-                // v1.2(2026-05-18)重建根节点后清空虚线池（旧的已随根节点销毁）
+                // 重建根节点后清空虚线池（旧的已随根节点销毁）
                 _dashPool.Clear();
                 _dashStyleVer.Clear();
 
-                _loggedDrawOk = false; // v1.3.0 重建后重新打印
+                _loggedDrawOk = false; // 重建后重新打印
                 return true;
             }
             catch (System.Exception e)
@@ -180,7 +180,7 @@ namespace HoloAmmo
         /// </summary>
         private static void ConfigureLine(LineRenderer lr, bool worldSpace)
         {
-            // v1.3.0 锚点式:虚线用本地坐标（挂载点本地空间）
+            // 锚点式:虚线用本地坐标（挂载点本地空间）
             lr.useWorldSpace = worldSpace;
             lr.material = _mat;
             lr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -188,7 +188,7 @@ namespace HoloAmmo
             lr.generateLightingData = false;
             lr.startWidth = 0.012f;
             lr.endWidth = 0.012f;
-            // v1.3.1-c 不生成线帽和拐角顶点
+            // 不生成线帽和拐角顶点
             lr.numCapVertices = 0;
             lr.numCornerVertices = 0;
             lr.positionCount = 0;
@@ -262,7 +262,7 @@ namespace HoloAmmo
         /// arcLocal: 抛物线预测点（锚点本地空间）
         /// hit: 是否命中（impactWorld/normalWorld 为世界空间）
         /// 沿抛物线总弧长均匀摆放 dashCount 根虚线。
-        /// v1.3.0 落点圆环挂在锚点下,跟随锚点。
+        /// 落点圆环挂在锚点下,跟随锚点。
         /// </summary>
         internal static void Draw(List<Vector3> arcLocal, bool hit, Vector3 impactWorld,
             Vector3 normalWorld, float distance, Color color, float width,
@@ -274,7 +274,7 @@ namespace HoloAmmo
             if (!_ready || arcLocal == null || arcLocal.Count < 2) return;
             if (!EnsureRoot()) return;
 
-            // v1.3.0 try/catch 包外层防止底层 Unity 调用抛出异常,并记录出错步骤
+            // try/catch 包外层防止底层 Unity 调用抛出异常,并记录出错步骤
             string step = "start";
             try
             {
@@ -302,7 +302,7 @@ namespace HoloAmmo
                     _lastWidth = width;
                     _lastColor = color;
                     _curStyleVersion++;
-                    // v1.3.1-c:Shader 颜色用自己的 _Color 属性赋值
+                    // Shader 颜色用自己的 _Color 属性赋值
                     try { _mat.SetColor("_Color", color); } catch { }
                 }
 
@@ -321,7 +321,7 @@ namespace HoloAmmo
                         step = $"dash[{i}].pos0"; lr.SetPosition(0, SampleAt(arcLocal, _cum, s0));
                         step = $"dash[{i}].pos1"; lr.SetPosition(1, SampleAt(arcLocal, _cum, s1));
 
-                        // v1.3.0 样式按版本缓存 — 仅当版本号和当前不一致时写
+                        // 样式按版本缓存 — 仅当版本号和当前不一致时写
                         if (_dashStyleVer[used] != _curStyleVersion)
                         {
                             step = $"dash[{i}].style";
@@ -338,7 +338,7 @@ namespace HoloAmmo
                 for (int i = used; i < _dashPool.Count; i++)
                     if (_dashPool[i].gameObject.activeSelf) _dashPool[i].gameObject.SetActive(false);
 
-                // --- 落点圆环(本地坐标下绘制,v1.3.0 全链路锚点一致性) --- 
+                // --- 落点圆环(本地坐标下绘制,全链路锚点一致性) --- 
                 if (hit)
                 {
                     step = "ring.build";
@@ -373,7 +373,7 @@ namespace HoloAmmo
                     step = "ring.hide"; _ring.gameObject.SetActive(false);
                 }
 
-                // v1.3.0 仅首次成功后印一行调试日志
+                // 仅首次成功后印一行调试日志
                 if (!_loggedDrawOk)
                 {
                     _loggedDrawOk = true;

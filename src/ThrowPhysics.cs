@@ -7,7 +7,7 @@ using UnityEngine;
 namespace HoloAmmo
 {
     /// <summary>
-    /// v1.2(2026-05-18)投掷物理常数。
+    /// 投掷物理常数。
     /// 初速度 = 方向 × Clamp(charge, 0.6, 1.0) × 13。
     /// 抛物线预测代码公式:(pos += vel × step;  vel.y += gravity × step)。
     /// </summary>

@@ -12,7 +12,7 @@ using UnityEngine;
 namespace HoloAmmo
 {
     /// <summary>
-    /// v1.2(2026-05-18)抛物线模拟 + 射线命中检测 + 落点圆环生成。
+    /// 抛物线模拟 + 射线命中检测 + 落点圆环生成。
     /// 抛物线预测代码公式:(pos += vel × step;  vel.y += gravity × step)
     ///   判撞策略:每累计 rayStep 米沿已走过的抛物线段做一次射线(或球面)检测。
     /// </summary>
