@@ -45,7 +45,6 @@ public partial class HoloAmmoBehaviour : MonoBehaviour
     private Gear.EnemyScanner _bioScanner;
     private nint _bioPtr;        // cached item pointer
     private bool _bioHasCache;
-    private float _bioDbg;
     private Color _bioLastColor;  // last fill color applied (skip redundant writes)
 
     // Solid scan icon (fill mask), attached to the ammo widget.
@@ -91,9 +90,9 @@ public partial class HoloAmmoBehaviour : MonoBehaviour
     private float _reservePoll;
     private int _cachedReserve = -1;
 
-    // Cached color parsing: avoids re-parsing hex strings every frame.
     internal static bool HudVisible = true;
 
+    // Cached color parsing: avoids re-parsing hex strings every frame.
     /// <summary>
     /// Keyed by the exact hex string with ordinal comparison. It is static, so all instances share
     /// it, and RebuildUi clears it so colors are parsed again after a config reload.
@@ -112,7 +111,6 @@ public partial class HoloAmmoBehaviour : MonoBehaviour
         if (_colorCache.TryGetValue(hex, out c)) return c;
         try
         {
-            c = default; // Color is a struct; TryParseHtmlString handles alpha itself.
             if (ColorUtility.TryParseHtmlString(hex, out c))
             {
                 // Caps the cache at 64 entries. Once it is full, new strings still parse correctly
@@ -713,23 +711,23 @@ public partial class HoloAmmoBehaviour : MonoBehaviour
         // recharging, which gives progress 1.
         try { recharging = scanner.m_recharging; dur = scanner.m_rechargeDuration; start = scanner.m_rechargeStartTime; } catch { }
 
-        float pauseDuration = -1f;
+        float adjustedDuration = -1f;
         try
         {
             var owner = scanner.Owner;
             if (owner != null && dur > 0f)
-                pauseDuration = AgentModifierManager.ApplyModifier(owner, AgentModifier.BioscanCooldown, dur);
+                adjustedDuration = AgentModifierManager.ApplyModifier(owner, AgentModifier.BioscanCooldown, dur);
         }
-        catch { pauseDuration = -1f; }
+        catch { adjustedDuration = -1f; }
 
         float progress = 1f;
         if (recharging)
         {
-            if (pauseDuration > 0f)
+            if (adjustedDuration > 0f)
             {
-                float rem = (start + pauseDuration) - Time.time;
+                float rem = (start + adjustedDuration) - Time.time;
                 if (float.IsNaN(rem) || float.IsInfinity(rem)) rem = 0f;
-                progress = Mathf.Clamp01(1f - (rem / pauseDuration));
+                progress = Mathf.Clamp01(1f - (rem / adjustedDuration));
             }
             else progress = 0f;
         }
