@@ -263,14 +263,14 @@ namespace HoloAmmo
                 _arcWeaponPtr = __instance.Pointer;
 
                 float now = Time.time;
-                float chargeTime = 0.7f, timer = 0f, strength = 1f;
+                float chargeTime = ThrowPhysics.ChargeTime, timer = 0f, strength = 1f;
                 try { chargeTime = __instance.m_throwChargeTime; } catch { }
                 try { timer = __instance.m_throwTimer; } catch { }
                 try { strength = __instance.m_throwStrength; } catch { }
                 // Maps charge progress onto 0.6–1. For example, timer 0.35 over chargeTime 0.7
                 // gives 0.5, then Lerp(0.6, 1, 0.5) = 0.8. A chargeTime at or below 0.01 counts as
                 // full charge, and strength is only logged.
-                float charge = Mathf.Lerp(0.6f, 1f, Mathf.Clamp01(chargeTime > 0.01f ? timer / chargeTime : 1f));
+                float charge = Mathf.Lerp(ThrowPhysics.MinCharge, ThrowPhysics.MaxCharge, Mathf.Clamp01(chargeTime > 0.01f ? timer / chargeTime : 1f));
 
                 // 摄像头
                 if (_cam == null || now > _camRefresh)
@@ -286,7 +286,7 @@ namespace HoloAmmo
                 Vector3 forward = cam.transform.forward;
                 // Tilts the view upward before normalising. A level forward (0,0,1) becomes
                 // (0,0.2,1)/1.0198 ≈ (0,0.196,0.981), about 11.3° above horizontal.
-                Vector3 dir = (forward + Vector3.up * 0.2f).normalized;
+                Vector3 dir = (forward + Vector3.up * ThrowPhysics.UpBias).normalized;
                 Vector3 origin;
                 // Falls back to a point 0.4 units ahead of the camera when the weapon transform
                 // cannot be read.
@@ -344,7 +344,7 @@ namespace HoloAmmo
                     // Removes the owner's layer bit from the all-layers mask, so the simulated
                     // rays skip that layer. For example, layer 8 clears 1<<8 = 256. If reading the
                     // layer throws, every layer stays in.
-                    try { mask &= ~(1 << ((Component)owner).gameObject.layer); } catch { }
+                    try { mask &= ~(1 << owner.gameObject.layer); } catch { }
                 }
 
                 float step = Plugin.ThrowArcRayStep != null ? Plugin.ThrowArcRayStep.Value : 0.6f;
@@ -427,7 +427,7 @@ namespace HoloAmmo
                     if (!_loggedOrigin)
                     {
                         _loggedOrigin = true;
-                        Plugin.L?.LogInfo($"[BIOCOM] [arc-origin] weaponPos={F(origin)} | camPos={F(cam.transform.position)} camFwd={F(forward)} | charge={charge:F3} (timer={timer:F3}/{chargeTime:F3} str={strength:F3})");
+                        Plugin.L?.LogInfo($"[BIOCOM] [arc-origin] weaponPos={FormatVector(origin)} | camPos={FormatVector(cam.transform.position)} camFwd={FormatVector(forward)} | charge={charge:F3} (timer={timer:F3}/{chargeTime:F3} str={strength:F3})");
                     }
                     if (enemyHit && !_loggedEnemyHit)
                     {
@@ -440,14 +440,11 @@ namespace HoloAmmo
                         Plugin.L?.LogInfo($"[BIOCOM] [arc-charge] {charge:F3} hit={res.Hit} glue={glue} enemy={enemyHit} dist={res.Distance:F2} pts={res.Points.Count} col={DescribeCollider(res.Collider)}");
                     }
                 }
-
-                return;
             }
             catch (Exception e)
             {
                 // Only the message is logged, and the finally block still records timing.
                 Plugin.L?.LogError($"[BIOCOM] ThrowArc postfix: {e.Message}");
-                return;
             }
             finally
             {
@@ -493,7 +490,7 @@ namespace HoloAmmo
             if (string.IsNullOrEmpty(name))
             {
                 // When PublicName is empty or unreadable, the base ItemEquippable field is tried.
-                try { name = ((ItemEquippable)w).m_publicName; } catch { }
+                try { name = w.m_publicName; } catch { }
             }
             if (string.IsNullOrEmpty(name)) return false;
 
@@ -556,7 +553,7 @@ namespace HoloAmmo
         /// <summary>
         /// Formats a vector with three decimals per component for the debug lines.
         /// </summary>
-        private static string F(Vector3 v)
+        private static string FormatVector(Vector3 v)
             => $"({v.x:F3},{v.y:F3},{v.z:F3})";
 
         private static string DescribeCollider(Collider col)
