@@ -515,8 +515,8 @@ namespace HoloAmmo
             // The scanned count tells an empty model apart from a model that simply has no NO_DRAW
             // mesh.
             SkinnedMeshRenderer bodyMr = FindBodyRenderer(agent, label, dataId, out int scanned);
-            long tRescan = ProfNow();
-            ProfAdd(ref _scanTicks, ref _scanMax, ref _scanN, tScan, tRescan);
+            long tScanEnd = ProfNow();
+            ProfAdd(ref _scanTicks, ref _scanMax, ref _scanN, tScan, tScanEnd);
             // Zero renderers means the model is not built yet; nothing is cached or marked done,
             // so a later attempt can still succeed.
             if (scanned == 0) { ScheduleRetry(agent, id); return; }
@@ -791,7 +791,7 @@ namespace HoloAmmo
             SetFloat(m, "_Metallic", 0f);
             SetFloat(m, "_ZWrite", 1f);
             Dbg($"material ready — shader='{shader.name}' color=#{ColorUtility.ToHtmlStringRGB(col)} glow=#{ColorUtility.ToHtmlStringRGB(glow)} albedo={albedoMul:F2}x emission={emStrength:F2} queue={m.renderQueue}");
-            Dbg("material props present: _Color=" + m.HasProperty("_Color").ToString() + " _EmissionColor=" + m.HasProperty("_EmissionColor").ToString() + " _Cull=" + m.HasProperty("_Cull").ToString() + " _ZWrite=" + m.HasProperty("_ZWrite").ToString());
+            Dbg("material props present: _Color=" + m.HasProperty("_Color") + " _EmissionColor=" + m.HasProperty("_EmissionColor") + " _Cull=" + m.HasProperty("_Cull") + " _ZWrite=" + m.HasProperty("_ZWrite"));
             Dbg("material keywords: '" + SafeKeywords(m) + "' _EMISSION=" + SafeKeywordEnabled(m, "_EMISSION"));
 
             // The key and the config snapshot are stored together, so the next call takes the fast

@@ -9,7 +9,6 @@
  * is stale, and Hide only deactivates the root.
  */
 using System.Collections.Generic;
-using BepInEx.Configuration;
 using UnityEngine;
 
 namespace HoloAmmo

@@ -125,14 +125,14 @@ namespace HoloAmmo
             Vector3 t2 = Vector3.Cross(u, t1).normalized;
 
             // 圆环中心沿法线偏 0.02m 防 Z 冲突
-            Vector3 ring_center = center + u * 0.02f;
+            Vector3 ringCenter = center + u * 0.02f;
 
             for (int i = 0; i <= segments; i++)
             {
                 // segments + 1 points are produced and the last repeats the first, for example 13
                 // points for 12 segments.
                 float ang = (float)i / segments * Mathf.PI * 2f;
-                outPts.Add(ring_center + (t1 * Mathf.Cos(ang) + t2 * Mathf.Sin(ang) * yScale) * radius);
+                outPts.Add(ringCenter + (t1 * Mathf.Cos(ang) + t2 * Mathf.Sin(ang) * yScale) * radius);
             }
         }
     }

@@ -451,17 +451,17 @@ namespace HoloAmmo
         /// </summary>
         private static int ColorKeyOf()
         {
-            return ((((unchecked(17 * 31) + StrHash(Plugin.WeakspotColor)) * 31
+            return ((((17 * 31 + StrHash(Plugin.WeakspotColor)) * 31
                 + StrHash(Plugin.WeakspotColorMid)) * 31
                 + StrHash(Plugin.WeakspotColorDamaged)) * 31
-                + Q(Plugin.WeakspotCriticalBoost)) * 31
-                + Q(Plugin.WeakspotBrightness);
+                + Quantize(Plugin.WeakspotCriticalBoost)) * 31
+                + Quantize(Plugin.WeakspotBrightness);
         }
 
         private static int StrHash(BepInEx.Configuration.ConfigEntry<string> e)
         { try { return e == null || e.Value == null ? 0 : e.Value.GetHashCode(); } catch { return 0; } }
 
-        private static int Q(BepInEx.Configuration.ConfigEntry<float> e)
+        private static int Quantize(BepInEx.Configuration.ConfigEntry<float> e)
         { try { return e == null ? -1 : UnityEngine.Mathf.RoundToInt(e.Value * 1000f); } catch { return -1; } }
 
         /// <summary>
@@ -523,10 +523,10 @@ namespace HoloAmmo
             float maxD = Plugin.WeakspotMaxDistance != null ? Plugin.WeakspotMaxDistance.Value : 60f;
             float scale = RadiusScale();
             float fadeStart = Plugin.WeakspotFadeStart != null ? Plugin.WeakspotFadeStart.Value : DefaultFadeStart;
-            bool wantTest = Plugin.WeakspotIgnoreDepth == null || Plugin.WeakspotIgnoreDepth.Value;
+            bool ignoreDepth = Plugin.WeakspotIgnoreDepth == null || Plugin.WeakspotIgnoreDepth.Value;
             // The choice between 8 and 4 mirrors CreateMaterial. It is pushed to existing
             // materials on slow cycles, so toggling the setting takes effect within 0.1 s.
-            int wantZ = wantTest ? 8 : 4;
+            int wantZ = ignoreDepth ? 8 : 4;
             float midAt = Plugin.WeakspotMidAt != null ? Plugin.WeakspotMidAt.Value : 0.5f;
             float lowAt = Plugin.WeakspotLowAt != null ? Plugin.WeakspotLowAt.Value : 0.25f;
             // Forcing lowAt ≤ midAt empties the middle band instead of inverting it. With mid 0.5
@@ -631,7 +631,7 @@ namespace HoloAmmo
                     UnityEngine.Vector3 center = pos;
                     float placeR = radius;
                     // 不穿墙时把环沿视线往相机方向挪一段，并按比例缩小，屏幕上的大小不变。
-                    if (haveCam && dist > 0.01f && !wantTest)
+                    if (haveCam && dist > 0.01f && !ignoreDepth)
                     {
                         float shift = UnityEngine.Mathf.Min(radius * 1.2f + DefaultThickness,
                             dist * 0.6f);
@@ -644,8 +644,8 @@ namespace HoloAmmo
                     bool moved = (mk.LastPos - center).sqrMagnitude > 1e-8f;
                     if (moved) { tf.position = center; mk.LastPos = center; }
                     // The absolute value is used because q and -q describe the same rotation.
-                    bool moved2 = haveCam && UnityEngine.Mathf.Abs(UnityEngine.Quaternion.Dot(mk.LastRot, camRot)) < 0.99999f;
-                    if (moved2) { tf.rotation = camRot; mk.LastRot = camRot; }
+                    bool turned = haveCam && UnityEngine.Mathf.Abs(UnityEngine.Quaternion.Dot(mk.LastRot, camRot)) < 0.99999f;
+                    if (turned) { tf.rotation = camRot; mk.LastRot = camRot; }
                     if (UnityEngine.Mathf.Abs(placeR - mk.LastScale) > 0.0005f)
                     { tf.localScale = UnityEngine.Vector3.one * placeR; mk.LastScale = placeR; }
                 }
