@@ -1,4 +1,4 @@
-// The frame loop's jobs: ammo readout, hide gate, bio bar and icon, config hot reload, debug log.
+// What the frame loop drives: ammo readout, hide gate, bio bar and icon, config hot reload, debug log.
 using System.IO;
 using System.Linq;
 using TMPro;
